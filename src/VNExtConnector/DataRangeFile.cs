@@ -1,0 +1,26 @@
+namespace VNExtConnector
+{
+    /// <summary>
+    /// Auxiliar class to manage range files. 
+    /// Example: 3r-pc_1-100.range.xml, 3r-pc_1-100.diff.xml
+    /// </summary>
+    class DataRangeFile
+    {
+        public static string FileSuffix(int firstInRange, int LastInRange)
+        {
+            string suffix = "_" + firstInRange + "-" + LastInRange + ".range.xml";
+
+            return suffix;
+        }
+
+        /// <summary>
+        /// For the subset of different data of current range
+        /// </summary>
+        public static string FileDiffSuffix(int firstInRange, int LastInRange)
+        {
+            string suffix = "_" + firstInRange + "-" + LastInRange + ".diff.xml";
+
+            return suffix;
+        }
+    }
+}
