@@ -76,6 +76,8 @@ namespace VNExtConnector
         {
             try
             {
+                Directory.CreateDirectory(_transferQueuePath);
+
                 string localLastTxFolder = Path.Combine(_transferQueuePath, DIR_LAST_TX);
 
                 if (Directory.Exists(localLastTxFolder))
