@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 
 using Microsoft.Data.Sqlite;
 using MqCenCore;
@@ -55,6 +60,63 @@ namespace VNExtConnector.Tests
         {
             SqliteConnection.ClearAllPools();
             Directory.Delete(Folder, true);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            return port;
+        }
+    }
+
+    /// <summary>
+    /// Stands in for the upload service on 127.0.0.1: keeps each posted file by import folder and file name.
+    /// </summary>
+    class UploadService : IDisposable
+    {
+        HttpListener _listener = new HttpListener();
+
+        public string URL { get; } = "http://127.0.0.1:" + TestSite.FreePort() + "/";
+
+        public Dictionary<string, DataSet> Received { get; } = new Dictionary<string, DataSet>();
+
+        public UploadService()
+        {
+            _listener.Prefixes.Add(URL);
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext context = _listener.GetContext();
+                    DataSet data = new DataSet();
+                    data.ReadXml(context.Request.InputStream);
+
+                    lock (Received)
+                    {
+                        Received[context.Request.QueryString["ImpID"] + "/" + context.Request.QueryString["FN"]] = data;
+                    }
+
+                    context.Response.Close();
+                }
+            }
+            catch (HttpListenerException)
+            {
+            }
+        }
+
+        public void Dispose()
+        {
+            _listener.Close();
         }
     }
 }
