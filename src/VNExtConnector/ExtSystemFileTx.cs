@@ -52,17 +52,14 @@ namespace VNExtConnector
                     //Move to local TxLast folder
                     if (success && MoveToLastTxFolder)
                     {
-                        if (success && MoveToLastTxFolder)
+                        string localLastTxFolder = Path.Combine(_transferQueuePath, DIR_LAST_TX);
+
+                        if (!Directory.Exists(localLastTxFolder))
                         {
-                            string localLastTxFolder = Path.Combine(_transferQueuePath, DIR_LAST_TX);
-
-                            if (!Directory.Exists(localLastTxFolder))
-                            {
-                                Directory.CreateDirectory(localLastTxFolder);
-                            }
-
-                            File.Move(fileToTransfer, Path.Combine(localLastTxFolder, Path.GetFileName(fileToTransfer)));
+                            Directory.CreateDirectory(localLastTxFolder);
                         }
+
+                        File.Move(fileToTransfer, Path.Combine(localLastTxFolder, Path.GetFileName(fileToTransfer)));
                     }
                 }
             }
