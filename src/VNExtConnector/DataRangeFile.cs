@@ -8,9 +8,7 @@ namespace VNExtConnector
     {
         public static string FileSuffix(int firstInRange, int LastInRange)
         {
-            string suffix = "_" + firstInRange + "-" + LastInRange + ".range.xml";
-
-            return suffix;
+            return "_" + firstInRange + "-" + LastInRange + ".range.xml";
         }
 
         /// <summary>
@@ -18,9 +16,7 @@ namespace VNExtConnector
         /// </summary>
         public static string FileDiffSuffix(int firstInRange, int LastInRange)
         {
-            string suffix = "_" + firstInRange + "-" + LastInRange + ".diff.xml";
-
-            return suffix;
+            return "_" + firstInRange + "-" + LastInRange + ".diff.xml";
         }
     }
 }
