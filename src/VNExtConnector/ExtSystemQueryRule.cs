@@ -116,11 +116,8 @@ namespace VNExtConnector
 
         private string GetConnectorSelect()
         {
-            string organizationSID = _settings.OrganizationID;
-            string locationId = _settings.LocationID;
-
-            return ", " + MqUtilsNET.VNString.SurroundSingleQuote(organizationSID) + " AS " + MqUtilsNET.MqCenUtils.BracketString("Organization") + 
-                   ", " + MqUtilsNET.VNString.SurroundSingleQuote(locationId) + " AS " + MqUtilsNET.MqCenUtils.BracketString("Location");
+            return ", " + MqUtilsNET.VNString.SurroundSingleQuote(_settings.OrganizationID) + " AS " + MqUtilsNET.MqCenUtils.BracketString("Organization") + 
+                   ", " + MqUtilsNET.VNString.SurroundSingleQuote(_settings.LocationID) + " AS " + MqUtilsNET.MqCenUtils.BracketString("Location");
         }
     }
 }
