@@ -6,17 +6,17 @@ namespace VNExtConnector
     /// </summary>
     class DataRangeFile
     {
-        public static string FileSuffix(int firstInRange, int LastInRange)
+        public static string FileSuffix(int firstInRange, int lastInRange)
         {
-            return "_" + firstInRange + "-" + LastInRange + ".range.xml";
+            return "_" + firstInRange + "-" + lastInRange + ".range.xml";
         }
 
         /// <summary>
         /// For the subset of different data of current range
         /// </summary>
-        public static string FileDiffSuffix(int firstInRange, int LastInRange)
+        public static string FileDiffSuffix(int firstInRange, int lastInRange)
         {
-            return "_" + firstInRange + "-" + LastInRange + ".diff.xml";
+            return "_" + firstInRange + "-" + lastInRange + ".diff.xml";
         }
     }
 }
