@@ -77,7 +77,7 @@ namespace VNExtConnector
                         "\n\t\tEntities per range:" + _entitiesPerGroup;
 
                 int firstInRange, lastInRange = 0;
-                int currentFirst = 1, changedCount, totalChangedEntitites = 0;
+                int currentFirst = 1, changedCount, totalChangedEntities = 0;
                 string exportFile = Path.Combine(_outputPath, queryRule.OutputBaseFile);
 
                 //For each range of entities
@@ -91,7 +91,7 @@ namespace VNExtConnector
 
                     QueryAndTransferRange(sqlRangeFetch, dsSource, exportFile, queryRule.UploadServerFolder, firstInRange, lastInRange, out changedCount, fileTx);
 
-                    totalChangedEntitites += changedCount;
+                    totalChangedEntities += changedCount;
 
                     currentFirst = lastInRange + 1;
 
@@ -99,7 +99,7 @@ namespace VNExtConnector
                         break;
                 }
 
-                log += "\n\t\tChanged entities:" + totalChangedEntitites;
+                log += "\n\t\tChanged entities:" + totalChangedEntities;
 
                 MqEventLog.LogInformation(log);
 
